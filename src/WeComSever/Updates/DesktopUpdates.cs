@@ -73,7 +73,7 @@ public static class DesktopUpdates
    if(installing)return;SetStatus("正在检查更新");
    using(var http=CreateHttp()){
    System.Net.ServicePointManager.SecurityProtocol|=System.Net.SecurityProtocolType.Tls12;
-   using(var response=await http.GetAsync("https://update.example/stable/latest.json",HttpCompletionOption.ResponseHeadersRead,stop.Token)){response.EnsureSuccessStatusCode();
+   using(var response=await http.GetAsync(UpdateProtocol.Feed,HttpCompletionOption.ResponseHeadersRead,stop.Token)){response.EnsureSuccessStatusCode();
    // The declared length is checked first, and CopyLimited enforces the same 131072-byte cap in
    // case the header is missing or wrong.
    if(response.Content.Headers.ContentLength>131072)throw new InvalidDataException("更新清单过大");
