@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
@@ -56,7 +57,8 @@ namespace WeComConsoleServer.Core
 		public async Task<bool> TryPrepareForUpdateAsync()
 		{
 			lock (gate) closed = true;
-			for (int i = 0; i < 50 && Volatile.Read(ref active) > 0; i++) await Task.Delay(100);
+			var waited = Stopwatch.StartNew();
+			while (Volatile.Read(ref active) > 0 && waited.ElapsedMilliseconds < 5000) await Task.Delay(100);
 			lock (gate)
 			{
 				if (active == 0) return true;
