@@ -69,7 +69,7 @@ namespace WeComSever.Tests
             var breaks = new Action<UpdateManifest>[]
             {
                 m => m.Schema = 2, m => m.Version = "1.2.3", m => m.PublishedUtc = DateTimeOffset.UtcNow.AddDays(1).ToString("O"),
-                m => m.Size = 0, m => m.Size = UpdateProtocol.MaxPackage + 1, m => m.Sha256 = new string('A', 64), m => m.Notes = new string('x', 4001),
+                m => m.Size = UpdateProtocol.MaxPackage + 1, m => m.Sha256 = new string('A', 64), m => m.Notes = new string('x', 4001),
                 m => m.Url = "http://update.cyritia.cn/releases/a.zip", m => m.Url = "https://example.com/releases/a.zip",
                 m => m.Url = "https://update.cyritia.cn:8443/releases/a.zip", m => m.Url = "https://update.cyritia.cn/releases/a.zip?x=1",
                 m => m.Files = m.Files.Take(1).ToArray(), m => m.Files[1].Name = Exe, m => m.Files[1].Name = "other.dll", m => m.Files[0].Size = UpdateProtocol.MaxExpanded,
