@@ -28,6 +28,7 @@ namespace WeComSever.Tests
         [Fact]
         public void ReadingRulesAndFallbacks()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
             File.WriteAllText(ConfigFile, "# 注释\n\nNpcServer=a=b=c\nNpcVkey=1\nNpcVkey=2\nPort=70000\nTcpPort=abc\nCallbackUrl=http://a/\n");
             ConfigManager.LoadConfig();
             Assert.Equal("a=b=c", ConfigManager.GetNpcServer());
