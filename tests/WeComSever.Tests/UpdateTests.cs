@@ -147,6 +147,12 @@ namespace WeComSever.Tests
             Assert.Throws<IOException>(() => UpdateInstaller.ReplaceFiles(lone, Path.Combine(temp, "new"), Path.Combine(temp, "lone-backup"), manifest, n => { if (n == 2) throw new IOException("失败"); }));
             Assert.Equal("旧程序", File.ReadAllText(lone));
             Assert.False(File.Exists(lone + ".config"));
+
+            // a config the manifest does not list is still backed up, so the restore keeps it
+            string kept = Write("kept/" + Exe, "旧程序");
+            Write("kept/" + Config, "旧配置");
+            Assert.Throws<IOException>(() => UpdateInstaller.ReplaceFiles(kept, Path.Combine(temp, "new"), Path.Combine(temp, "kept-backup"), Manifest(manifest.Files[0]), n => throw new IOException("失败")));
+            Assert.Equal("旧配置", File.ReadAllText(kept + ".config"));
         }
 
         [Fact]

@@ -27,8 +27,9 @@ public static class UpdateInstaller
  {
   Directory.CreateDirectory(backup);
   // Copy with overwrite false throws if a backup file already exists, so an earlier backup is
-  // never replaced by files that may already be new.
-  foreach(var file in manifest.Files){var path=TargetPath(target,file.Name);if(File.Exists(path))File.Copy(path,Path.Combine(backup,file.Name),false);}
+  // never replaced by files that may already be new. Every allowed file that exists is backed up,
+  // listed or not, since Restore deletes an allowed file that has no backup.
+  foreach(var name in UpdateProtocol.AllowedFiles){var path=TargetPath(target,name);if(File.Exists(path))File.Copy(path,Path.Combine(backup,name),false);}
   // This marker is written only after every backup copy succeeds. Restore checks for it and does
   // nothing if it is absent.
   UpdateProtocol.WriteAtomic(Path.Combine(backup,"backup-complete"),"ok");int replaced=0;
@@ -63,7 +64,7 @@ public static class UpdateInstaller
    if(!Path.IsPathRooted(ticket.Target)||!File.Exists(target)||target.IndexOf('"')>=0||!string.Equals(Path.GetExtension(target),".exe",StringComparison.OrdinalIgnoreCase)||target.StartsWith(UpdateProtocol.Root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("安装目标无效");
    // A missing parent process (ArgumentException) is accepted, since the client may already have
    // exited; a reused pid or different image path is rejected.
-   Process? process=null;try{process=Process.GetProcessById(ticket.ParentPid);if(process.StartTime.ToUniversalTime().Ticks!=ticket.ParentStarted||!string.Equals(ProcessPath(process),target,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("原客户端进程已变化");}catch(ArgumentException){}
+   Process? process=null;try{process=Process.GetProcessById(ticket.ParentPid);if(process.StartTime.ToUniversalTime().Ticks!=ticket.ParentStarted||!string.Equals(ProcessPath(process),target,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("原客户端进程已变化");}catch(ArgumentException){}catch{process?.Dispose();throw;}
    using(process){
    // Recovery skips the hash check because the target may already be partly replaced.
    if(!recovery&&UpdateProtocol.HashFile(target)!=ticket.OriginalHash)throw new InvalidDataException("安装目标已变化");
