@@ -63,8 +63,8 @@ namespace Robot.Config
 			if (string.IsNullOrEmpty(BaseAddress)) { return; }
 
 
-			// 初始化WebApi服务宿主
-			_webEvent = new System.Threading.ManualResetEvent(false);
+			// 初始化WebApi服务宿主；宿主任务只用自己的这个事件，不读可能已被 StopWebServer 置空的字段
+			var webEvent = _webEvent = new System.Threading.ManualResetEvent(false);
 			// The host runs on a pool task, so this method returns at once. Success or failure is
 			// reported only through the callbacks.
 			System.Threading.Tasks.Task.Factory.StartNew(() =>
@@ -91,8 +91,8 @@ namespace Robot.Config
 						{
 							this.StartSuccessfulCallback(this);
 						}
-						//wait
-						this._webEvent.WaitOne();
+						//wait；StopWebServer 先 Set 再 Close，事件已关闭同样表示已停止
+						try { webEvent.WaitOne(); } catch (ObjectDisposedException) { }
 
 						// 执行结束后的回调函数
 						if (this.RunEndCallback != null)
@@ -104,10 +104,12 @@ namespace Robot.Config
 					catch (AggregateException ae)
 					{
 						// The event is set, closed and nulled here so a later StopWebServer call
-						// does nothing.
-						_webEvent.Set();
-						_webEvent.Close();
-						_webEvent = null;
+						// does nothing, unless StopWebServer has already taken and closed it.
+						if (Interlocked.CompareExchange(ref _webEvent, null, webEvent) == webEvent)
+						{
+							webEvent.Set();
+							webEvent.Close();
+						}
 
 						// 执行异常的回调函数
 						if (this.StartExceptionCallback != null)
@@ -129,14 +131,14 @@ namespace Robot.Config
 		/// </summary>
 		public void StopWebServer()
 		{
-			// 释放WebEvent对象 并将其重置为null
-			if (_webEvent != null)
+			// 释放WebEvent对象 并将其重置为null（取走与置空是一步，与宿主任务的 catch 不会重复释放）
+			var webEvent = Interlocked.Exchange(ref _webEvent, null);
+			if (webEvent != null)
 			{
 				// Setting the event releases the host task, which then runs RunEndCallback and
 				// closes the server.
-				_webEvent.Set();
-				_webEvent.Close();
-				_webEvent = null;
+				webEvent.Set();
+				webEvent.Close();
 			}
 		}
 	}
