@@ -112,11 +112,12 @@ public static class DesktopUpdates
  public static async Task CopyLimited(Stream input,Stream output,long limit,CancellationToken token){var buffer=new byte[81920];long total=0;int n;while((n=await input.ReadAsync(buffer,0,buffer.Length,token))!=0){total+=n;if(total>limit)throw new InvalidDataException("下载内容超过限制");await output.WriteAsync(buffer,0,n,token);}}
  private static async Task TryInstallAsync()
  {
-  if(stagedId==null||installing||stop.IsCancellationRequested)return;
-  // The native side must agree to stop before anything is changed; on refusal, the install is
-  // retried on the next minute tick.
-  if(!await NativeBridge.Instance.TryPrepareForUpdateAsync())return;
-  installing=true;
+  // The flag is claimed under the lock before the wait below, so a manual check and the minute loop
+  // never both install.
+  lock(check){if(stagedId==null||installing||stop.IsCancellationRequested)return;installing=true;}
+  // The native side must agree to stop before anything is changed; on refusal, the flag is released
+  // and the install is retried on the next minute tick.
+  if(!await NativeBridge.Instance.TryPrepareForUpdateAsync()){installing=false;return;}
   try{
    // Marker files from an earlier attempt are deleted so stale signals cannot approve or fail this
    // run.
