@@ -112,7 +112,7 @@ namespace Robot.Utils
 				// The loop repeats until a valid and currently free port is entered.
 				if (int.TryParse(portStr, out port) && port >= 1 && port <= 65535)
 				{
-					if (!IsPortInUse(int.Parse(portStr)))
+					if (!IsPortInUse(port))
 					{
 						break;
 					}
